@@ -52,7 +52,7 @@ namespace OVKSigningTool
         // if not, return NULL
         static X509Certificate2 GetSigningCertificate(string thumbprint)
         {
-            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            using X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             // validOnly is false, so expired or untrusted certificates still match.
             X509Certificate2Collection found = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
